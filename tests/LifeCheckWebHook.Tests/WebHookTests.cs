@@ -36,13 +36,13 @@ public class WebHookTests : IDisposable
          return _factory.CreateClient();
       }
 
-      private static Task<HttpResponseMessage> Post (HttpClient client, string path, string? json, string eventId = "ev-1")
+      private static Task<HttpResponseMessage> Post (HttpClient client, string path, string json, string eventId = "ev-1")
       {
          var message = new HttpRequestMessage(HttpMethod.Post, path);
          message.Headers.Add("X-LifeCheck-Event-Id", eventId);
          message.Headers.Add("X-LifeCheck-Attempt", "2");
          message.Headers.Add("X-LifeCheck-Action", "SomeAction");
-         message.Content = json is null? null : new StringContent(json, Encoding.UTF8, "application/json");
+         message.Content = new StringContent(json, Encoding.UTF8, "application/json");
          return client.SendAsync(message);
       }
 
