@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace CALDARIO.LifeCheck.WebHook;
 
 /// <summary>The JSON payload that accompanies each web hook.</summary>
