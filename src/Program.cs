@@ -8,7 +8,7 @@ var log = new WebHookLog(settings["Folder"] ?? "Logs", app.Environment.ContentRo
 
 var receiver = new WebHookReceiver(
     log,
-    settings.GetValue("ResponseStatusCode", 200),
+    settings.GetValue("ResponseStatusCode", StatusCodes.Status200OK),
     settings.GetValue("ResponseDelaySeconds", 0));
 
 var actions = new WebHookActions(log);
